@@ -22,8 +22,8 @@ namespace NorleZo.FiscalService.Base.Controllers
         }
 
         /// <summary>
-        /// Returns false when the client's module implementation is not of the requested type. A
-        /// failure to find the module itself comes from GetTrustedFiscalModule.
+        /// Returns false when the client is unknown or its module implementation is not of the
+        /// requested type.
         /// </summary>
         protected bool GetFiscalModuleImplementation<TFiscalModuleImplementation>(
             Guid clientId,
@@ -36,11 +36,11 @@ namespace NorleZo.FiscalService.Base.Controllers
             {
                 throw new ArgumentNullException(nameof(clientId));
             }
-            // The call is made with two empty strings and false. The "as" cast yields null rather
-            // than throwing when the type does not match.
+            // The call is made with two empty strings and false. An unknown client yields no
+            // module and the "as" cast yields null when the type does not match; both return false.
             TFiscalModuleImplementation modulImplementation =
                 this.FiscalModuleCache.GetTrustedFiscalModule(clientId, "", "", false)
-                .ModulImplementation as TFiscalModuleImplementation;
+                ?.ModulImplementation as TFiscalModuleImplementation;
             if (modulImplementation != null)
             {
                 fiscalModuleImplementation = modulImplementation;

@@ -76,11 +76,11 @@ public class InformationTests
         (await http.PutAsync($"{Management}/clients/byCloud/{croatia}?cloudApiKey=k2", Json("\"s\""))).EnsureSuccessStatusCode();
         Assert.Equal("k2", (string)(await Get(http, $"{Management}/clients/{croatia}"))["cloudApiKey"]);
         Assert.Equal(HttpStatusCode.NotFound, (await http.PutAsync($"{Management}/clients/byCloud/{Guid.NewGuid()}?cloudApiKey=k2", Json("\"s\""))).StatusCode);
-        var shortId = await http.PostAsync($"{Management}/clients/{croatia}/globalShortId", null);
-        Assert.Equal("1", await shortId.Content.ReadAsStringAsync());
-        Assert.Equal("1", await (await http.PostAsync($"{Management}/clients/{croatia}/globalShortId", null)).Content.ReadAsStringAsync());
+        async Task<string> ShortId(Guid client) => await (await http.PostAsync($"{Management}/clients/{client}/globalShortId", null)).Content.ReadAsStringAsync();
+        Assert.Equal("1", await ShortId(croatia));
+        Assert.Equal("1", await ShortId(croatia));
         (await http.PostAsync($"{Management}/cloud/connect?clientId={second}&cloudApiKey=k", Json("\"s\""))).EnsureSuccessStatusCode();
-        Assert.Equal("2", await (await http.PostAsync($"{Management}/clients/{second}/globalShortId", null)).Content.ReadAsStringAsync());
+        Assert.Equal("2", await ShortId(second));
 
         var consumer = (string)(await Get(http, $"{Management}/clients/{croatia}"))["licenseConsumerId"];
         (await http.PutAsync($"{Management}/clients/byCloud/{croatia}/move?licenseConsumerId={consumer}&storeNumber=2&terminalNumber=5&cloudApiKey=k", Json("\"s\""))).EnsureSuccessStatusCode();

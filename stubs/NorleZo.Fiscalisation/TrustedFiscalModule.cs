@@ -33,9 +33,10 @@ namespace NorleZo.Fiscalisation
         {
             lock (_modules)
             {
-                if (configurationProvider.GetClient(uniqueClientId) == null || restart || _modules.GetValueOrDefault(uniqueClientId)?.IsDisposed == true)
+                var client = configurationProvider.GetClient(uniqueClientId);
+                if (client == null || restart || _modules.GetValueOrDefault(uniqueClientId)?.IsDisposed == true)
                     _modules.Remove(uniqueClientId);
-                if (configurationProvider.GetClient(uniqueClientId) == null)
+                if (client == null)
                     return null;
                 if (!_modules.TryGetValue(uniqueClientId, out var module))
                     _modules[uniqueClientId] = module = new TrustedFiscalModule(uniqueClientId, configurationProvider, cloudService, Path.Combine(Path.GetFullPath(dataDirectory), uniqueClientId.ToString()));
@@ -152,7 +153,7 @@ namespace NorleZo.Fiscalisation
             return response;
         }
 
-        public void Save() => JsonHelper.WriteFile(StatePath, _state);
+        void Save() => JsonHelper.WriteFile(StatePath, _state);
 
         FiscalResponse Book(DocumentType documentType, User user, List<Payment> payments, string documentNumber, Guid? documentGuid, string documentId, string reason = null)
         {

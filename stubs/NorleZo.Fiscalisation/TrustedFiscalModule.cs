@@ -174,9 +174,12 @@ namespace NorleZo.Fiscalisation
         /// <summary>A cash lift removes its amounts from the stock, every other booking adds them.</summary>
         static decimal StockChange(DocumentType documentType, Payment payment) => documentType == DocumentType.CashLift ? -payment.Amount : payment.Amount;
 
+        Payment FindStock(Payment payment) =>
+            _state.Stock.FirstOrDefault(s => s.PaymentType == payment.PaymentType && s.CurrencyIsoCode == payment.CurrencyIsoCode);
+
         Payment StockOf(Payment payment)
         {
-            var stock = _state.Stock.FirstOrDefault(s => s.PaymentType == payment.PaymentType && s.CurrencyIsoCode == payment.CurrencyIsoCode);
+            var stock = FindStock(payment);
             if (stock == null)
                 _state.Stock.Add(stock = new Payment { PaymentType = payment.PaymentType, CurrencyIsoCode = payment.CurrencyIsoCode });
             return stock;
@@ -203,10 +206,10 @@ namespace NorleZo.Fiscalisation
 
         /// <summary>Per payment passed: the booked stock before and the difference of the counted amount.</summary>
         public List<Payment> ClosingCashPointCheck(List<Payment> paymentsToCheck) =>
-            paymentsToCheck.Select(p => new Payment
+            paymentsToCheck.Select(p =>
             {
-                PaymentType = p.PaymentType, CurrencyIsoCode = p.CurrencyIsoCode, Amount = p.Amount,
-                StockBefore = StockOf(p).Amount, Difference = p.Amount - StockOf(p).Amount,
+                var stockBefore = FindStock(p)?.Amount ?? 0;
+                return new Payment { PaymentType = p.PaymentType, CurrencyIsoCode = p.CurrencyIsoCode, Amount = p.Amount, StockBefore = stockBefore, Difference = p.Amount - stockBefore };
             }).ToList();
 
         public FiscalResponse ClosingCashPointClose(User user, List<Payment> paymentsToCheck, bool raiseCashDifferenceException, bool closeMonth)

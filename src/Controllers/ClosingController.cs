@@ -237,9 +237,9 @@ namespace NorleZo.FiscalService.Base.Controllers
             };
 
             var tfm = FiscalModuleCache.GetTrustedFiscalModule(clientId);
-            // An unknown client yields null rather than KeyNotFoundException, so callers cannot
-            // tell a missing client from a country that returns no document.
-            return tfm?.GetEndOfDayDocument(tfm.FiscalClient, closeMonth, user);
+            if (tfm == null)
+                throw new KeyNotFoundException($"Client with id {clientId} not found.");
+            return tfm.GetEndOfDayDocument(tfm.FiscalClient, closeMonth, user);
         }
 
 

@@ -284,12 +284,10 @@ namespace NorleZo.FiscalService.Base.Controllers
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
             if (string.IsNullOrEmpty(typeName)) throw new ArgumentNullException(nameof(typeName));
 
-            // The module is disposed when this block exits. There is no null check, so an unknown
+            // The module stays in the cache for later requests. There is no null check, so an unknown
             // client fails on the call below rather than with KeyNotFoundException.
-            using (var fm = FiscalModuleCache.GetTrustedFiscalModule(clientId))
-            {
-               return fm.GetDocumentMandatoryFields(typeName);
-            }
+            var fm = FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            return fm.GetDocumentMandatoryFields(typeName);
         }
 
         /// <summary>

@@ -44,9 +44,10 @@ namespace NorleZo.FiscalService.Base.Middleware
             }
             catch (Exception ex)
             {
-                // The error response is written before the error is logged.
-                await HandleExceptionAsync(httpContext, ex);
+                // The error is logged first; once the response has started no error response can be written.
                 _logger.LogError(ex, $"Request [{httpContext.TraceIdentifier}] error");
+                if (httpContext.Response.HasStarted) throw;
+                await HandleExceptionAsync(httpContext, ex);
             }
             finally
             {

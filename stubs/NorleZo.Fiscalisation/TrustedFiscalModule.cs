@@ -34,7 +34,7 @@ namespace NorleZo.Fiscalisation
             lock (_modules)
             {
                 var client = configurationProvider.GetClient(uniqueClientId);
-                if (client == null || restart || _modules.GetValueOrDefault(uniqueClientId)?.IsDisposed == true)
+                if (client == null || restart)
                     _modules.Remove(uniqueClientId);
                 if (client == null)
                     return null;
@@ -94,8 +94,8 @@ namespace NorleZo.Fiscalisation
         string StatePath => Path.Combine(DataDirectory, "module.json");
         public string DataDirectory { get; }
         public Guid UniqueClientId { get; }
-        /// <summary>The client as stored now.</summary>
-        public FiscalClient FiscalClient => _configurationProvider.GetClient(UniqueClientId);
+        /// <summary>The client as stored now; a disposed module is no longer usable.</summary>
+        public FiscalClient FiscalClient => IsDisposed ? throw new ObjectDisposedException(nameof(TrustedFiscalModule)) : _configurationProvider.GetClient(UniqueClientId);
         public Guid LicenseConsumerId => FiscalClient.LicenseConsumerId;
         public string LicenseKey => FiscalClient.LicenseKey;
         public IFiscalModulImplementation ModulImplementation { get; }

@@ -44,7 +44,8 @@ namespace NorleZo.Fiscalisation.Implementation.Germany
 
         public override void Sign(Document document, FiscalResponse response)
         {
-            if (Tse.Status == TseStatus.Offline)
+            var tse = Tse;
+            if (tse.Status == TseStatus.Offline)
             {
                 _openOfflineSignatures.Add(document.FiscalNumber);
                 SaveOpenOfflineSignatures();
@@ -52,7 +53,6 @@ namespace NorleZo.Fiscalisation.Implementation.Germany
             }
             var processData = $"{document.DocumentType};{document.FiscalNumber};{document.DocumentGuid};"
                 + string.Join(",", document.Payments.Select(p => $"{p.Amount.ToString(CultureInfo.InvariantCulture)}:{p.CurrencyIsoCode}:{p.PaymentType}"));
-            var tse = Tse;
             response.TransactionNumber = tse.StartTransaction(TseClientId, "Kassenbeleg-V1", "");
             (response.SignatureCounter, response.Signature) = tse.FinishTransaction(TseClientId, response.TransactionNumber.Value, "Kassenbeleg-V1", processData);
         }

@@ -6,7 +6,7 @@ namespace NorleZo.FiscalService.Base.Middleware
     /// Registers the exception middleware. Call it early in the pipeline so it wraps every
     /// component added after it.
     /// </summary>
-    public static class GobalExceptionHandler
+    public static class GlobalExceptionHandler
     {
         public static IApplicationBuilder ConfigureGlobalExceptionHandler(this IApplicationBuilder app)
         {

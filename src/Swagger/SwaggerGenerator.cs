@@ -34,8 +34,6 @@ namespace NorleZo.FiscalService.Base.Swagger
 
             c.SchemaFilter<SwaggerExcludeFilter>();
             c.OperationFilter<SwaggerIgnoreParameterFilter>();
-            // This helper instance is not referenced anywhere in this method.
-            SwashbuckleSchemaHelper swaggerSchemaHelper = new SwashbuckleSchemaHelper();
             // Polymorphic types are rendered as oneOf, with a "type" property whose value is the
             // subtype's class name. Clients must send the class name exactly as spelled.
             c.UseOneOfForPolymorphism();

@@ -80,8 +80,7 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             // Static lookup by country only; no client or module cache is involved, which lets
             // this run anonymously.
-            var countryProperties = TrustedFiscalModule.GetFiscalCountryProperties(fiscalCountry);
-            return countryProperties;
+            return TrustedFiscalModule.GetFiscalCountryProperties(fiscalCountry);
         }
 
         /// <summary>
@@ -96,8 +95,7 @@ namespace NorleZo.FiscalService.Base.Controllers
             if(module == null)
                 throw  new KeyNotFoundException("Client not found.");
 
-            var countryProperties = module.GetFiscalCountryProperties();
-            return countryProperties;
+            return module.GetFiscalCountryProperties();
         }
 
         /// <summary>
@@ -201,14 +199,14 @@ namespace NorleZo.FiscalService.Base.Controllers
             // This path reads the client from configuration, not the module cache, so it can
             // answer for a client whose module is not loaded.
             var fiscalClient = _fiscalModuleManagement.GetClient(clientId);
-            var fiscalModule = TrustedFiscalModule.GetFiscalCountryProperties(fiscalClient.FiscalCountry);
+            var countryProperties = TrustedFiscalModule.GetFiscalCountryProperties(fiscalClient.FiscalCountry);
             // A null property set means the client's country has no module implementation.
-            if (fiscalModule == null)
+            if (countryProperties == null)
                 throw new NotImplementedException("Country not supported.");
 
             // Copied into a new list so the response does not expose the properties' own
             // collection.
-            return fiscalModule.SupportedVatDefinitions.ToList();
+            return countryProperties.SupportedVatDefinitions.ToList();
         }
 
         /// <summary>
@@ -225,13 +223,13 @@ namespace NorleZo.FiscalService.Base.Controllers
         {
             if (clientId == Guid.Empty) throw new ArgumentNullException(nameof(clientId));
 
-            var materialInformation = FiscalModuleCache.GetTrustedFiscalModule(clientId);
-            if (materialInformation == null)
+            var fiscalModule = FiscalModuleCache.GetTrustedFiscalModule(clientId);
+            if (fiscalModule == null)
                 throw new ArgumentException($"Client with id '{clientId}' not found.");
 
             // vatPercent2 is optional and passed through as null when absent; the module decides
             // whether it is required.
-            return materialInformation.GetVatIdentification(vatPercent, requestDate, vatPercent2);
+            return fiscalModule.GetVatIdentification(vatPercent, requestDate, vatPercent2);
         }
 
         /// <summary>
@@ -262,12 +260,12 @@ namespace NorleZo.FiscalService.Base.Controllers
 
             // Resolved by country from configuration, as in the VAT definitions call, rather than
             // from the loaded module.
-            var fiscalModule = TrustedFiscalModule.GetFiscalCountryProperties(fiscalClient.FiscalCountry);
-            if (fiscalModule == null)
+            var countryProperties = TrustedFiscalModule.GetFiscalCountryProperties(fiscalClient.FiscalCountry);
+            if (countryProperties == null)
                 throw new NotImplementedException("Country not supported.");
 
             // Returned directly, without a copy, unlike the VAT definitions list.
-            return fiscalModule.SupportedDocumentTypes;
+            return countryProperties.SupportedDocumentTypes;
         }
 
         /// <summary>

@@ -179,12 +179,12 @@ namespace NorleZo.FiscalService.Base.Controllers
             // When registration is requested and exactly one activated certificate comes back,
             // that one is registered by its serial; with zero or several nothing is registered
             // here.
-            var isActivated = fiscalModuleAustria.GetSecurityCertificatesActivated(registerIfNot);
-            if (registerIfNot && isActivated.Count == 1)
-                fiscalModuleAustria.RegisterSecurityCertificate(isActivated[0].CertificateSerial);
+            var activatedCertificates = fiscalModuleAustria.GetSecurityCertificatesActivated(registerIfNot);
+            if (registerIfNot && activatedCertificates.Count == 1)
+                fiscalModuleAustria.RegisterSecurityCertificate(activatedCertificates[0].CertificateSerial);
             
             // The list is returned as read, before the registration above.
-            return isActivated;
+            return activatedCertificates;
         }
 
         [Route("{clientId}/fon/certificate")]

@@ -49,8 +49,8 @@ public abstract class ManagementController_Denmark : BaseController
         auditfileCompanyLocationCashregisterCashtransaction? cashTransactionFile = null;
         // The zone id is a Windows zone name; hosts without that id make FindSystemTimeZoneById
         // throw.
-        var ukTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time");
-        return TrustedFiscalModuleDenmark.GetSignatureRawData(cashTransaction, previousSignature, uniqueCashRegisterId, businessIdentificationNumber, out cashTransactionFile, ukTimeZone);
+        var centralEuropeanTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time");
+        return TrustedFiscalModuleDenmark.GetSignatureRawData(cashTransaction, previousSignature, uniqueCashRegisterId, businessIdentificationNumber, out cashTransactionFile, centralEuropeanTimeZone);
     }
     
     [Route("saft/validate")]
